@@ -129,7 +129,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Error reading VEOS configuration file. Possibly created by different VEOS version..
+        ///   Looks up the XML schema (XSD) of the VEOS kernel configuration file.
         /// </summary>
         internal static string VeosKernelConfiguration {
             get {

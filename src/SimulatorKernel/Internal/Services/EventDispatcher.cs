@@ -211,7 +211,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
     {
       LogEvent(e.ToString());
       simulationTimeThread.Stop();
-      stateChanged(e.ToString(), true);
+      StateChanged(e.SimulationTime, true);
       sendCallbacks(new ConnectStreamResponse
       {
         Pausing = new Pausing

@@ -3,7 +3,6 @@ using torneTec.Veos.Components.BackplaneManager;
 using torneTec.Veos.Components.BackplaneManager.Exceptions;
 using torneTec.Veos.Components.SimulatorKernel.Exceptions;
 using torneTec.Veos.Components.SimulatorKernel.Internal.Config;
-using torneTec.Veos.Components.SimulatorKernelComponent.ApplicationCoreServices;
 using torneTec.Veos.Contracts.VeosKernel;
 using torneTec.Veos.Libraries.SimulationCore;
 using torneTec.Veos.Libraries.SimulationCore.Contracts;
@@ -445,7 +444,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
             foreach (var clientData in GetAllConnectedClients())
             {
-                if (callback.ResponseCase == ConnectStreamResponse.ResponseOneofCase.PingCallback && !clientData.ReceivePeriodicSimulationTime)
+                if (callback.ResponseCase == ConnectStreamResponse.ResponseOneofCase.SimulationTimeInNanoseconds && !clientData.ReceivePeriodicSimulationTime)
                 {
                     continue;
                 }

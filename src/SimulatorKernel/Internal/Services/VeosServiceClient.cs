@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using torneTec.Veos.Components.SimulatorKernel.Internal.Config;
 using torneTec.Veos.Contracts.VeosConnectionService;
-using torneTec.Veos.Contracts.VeosConnectionService.VeosConnectionService;
+using static torneTec.Veos.Contracts.VeosConnectionService.VeosConnectionService;
 using torneTec.Veos.Libraries.SimulationCore;
 using torneTec.Veos.Libraries.VeosCore.Logging;
 using Grpc.Core;

@@ -1,0 +1,32 @@
+using torneTec.Veos.Components.SimulatorKernel.Internal.Config;
+using Xunit;
+
+namespace SimulatorKernel.Tests
+{
+    public class SimulatorConfigFileTests
+    {
+        [Fact]
+        public void RemoteAccessWrittenByOneInstanceIsReadByTheNext()
+        {
+            using var host = new KernelHost();
+            new SimulatorConfigFile().RemoteAccessEnabled = true;
+
+            var next = new SimulatorConfigFile();
+
+            Assert.True(next.RemoteAccessEnabled);
+            Assert.Equal(host.Port, next.VeosKernelServicePort);
+        }
+
+        [Fact]
+        public void UnreadableFileIsReplaced()
+        {
+            using var host = new KernelHost();
+            System.IO.File.WriteAllText(KernelHost.ConfigFilePath, "<VeosKernelConfiguration>broken");
+
+            var config = new SimulatorConfigFile();
+
+            Assert.False(config.RemoteAccessEnabled);
+            Assert.Contains($"<VeosKernelServicePort>{host.Port}</VeosKernelServicePort>", System.IO.File.ReadAllText(KernelHost.ConfigFilePath));
+        }
+    }
+}
