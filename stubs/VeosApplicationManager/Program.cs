@@ -43,6 +43,9 @@ namespace torneTec.Veos.ApplicationManager
             using var connection = listener.AcceptTcpClient();
             listener.Stop();
             stream = connection.GetStream();
+
+            // Ctrl+C in the shared console reaches this process too: it ends when the kernel closes the connection.
+            Console.CancelKeyPress += (sender, e) => e.Cancel = true;
             new Thread(ReadCommands) { IsBackground = true }.Start();
 
             for (var message = new SimToAppMan(); ReadMessage(message); message = new SimToAppMan())
