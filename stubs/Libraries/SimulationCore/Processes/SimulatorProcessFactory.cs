@@ -64,9 +64,17 @@ namespace torneTec.Veos.Libraries.SimulationCore.Processes
         {
             lock (processIds)
             {
-                foreach (var process in Process.GetProcesses().Where(process => processIds.Contains(process.Id)))
+                foreach (var processId in processIds)
                 {
-                    Kill(process, TimeSpan.FromSeconds(5));
+                    try
+                    {
+                        using var process = Process.GetProcessById(processId);
+                        Kill(process, TimeSpan.FromSeconds(5));
+                    }
+                    catch (ArgumentException)
+                    {
+                        // already ended
+                    }
                 }
 
                 processIds.Clear();
