@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using torneTec.Veos.Components;
+using torneTec.Veos.Components.SimulatorKernel.Internal;
 using torneTec.Veos.Components.SimulatorKernel.Internal.Services;
 using torneTec.Veos.Contracts.VeosKernel;
 using torneTec.Veos.Libraries.SimulationCore;
@@ -37,6 +38,10 @@ namespace SimulatorKernel.Tests
                 backplane.Pause().Wait();
                 backplane.Stop().Wait();
             }
+
+            var dispatched = callbacks.Count;
+            new InfoMessage("after the dispatcher").Submit();
+            Assert.Equal(dispatched, callbacks.Count);
 
             var events = callbacks.Where(c => c.ResponseCase is not (Case.SimulationTimeInNanoseconds or Case.Message)).ToList();
             Assert.Equal(new[] { Case.Initializing, Case.Initialized, Case.Loading, Case.File, Case.Loaded, Case.Starting, Case.Started, Case.Pausing, Case.Paused, Case.Stopping, Case.Stopped },

@@ -18,6 +18,18 @@ namespace SimulatorKernel.Tests
         }
 
         [Fact]
+        public void FileOpenedByAnotherReaderIsStillRead()
+        {
+            using var host = new KernelHost();
+            new SimulatorConfigFile().RemoteAccessEnabled = true;
+
+            using (new System.IO.FileStream(KernelHost.ConfigFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+            {
+                Assert.True(new SimulatorConfigFile().RemoteAccessEnabled);
+            }
+        }
+
+        [Fact]
         public void UnreadableFileIsReplaced()
         {
             using var host = new KernelHost();

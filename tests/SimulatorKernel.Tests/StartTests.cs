@@ -36,7 +36,7 @@ namespace SimulatorKernel.Tests
         }
 
         [Fact]
-        public void ServiceThatExitsRequestsShutdown()
+        public void OnlyAServiceThatExitsByItselfRequestsShutdown()
         {
             using var host = new KernelHost();
             using var requested = new ManualResetEventSlim();
@@ -44,6 +44,9 @@ namespace SimulatorKernel.Tests
             KernelDataForwarder.Instance.SimulatorShutdownRequested += onRequest;
             try
             {
+                StartOnlyMessageManager().Dispose();
+                Assert.False(requested.Wait(TimeSpan.FromSeconds(2)));
+
                 using var service = new ReplacedService("echo started; sleep 1");
                 using var accessor = StartOnlyMessageManager();
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Grpc.Core;
@@ -60,9 +62,16 @@ namespace SimulatorKernel.Tests
         {
             using var host = new KernelHost();
             using var client = new VeosServiceClient(new SimulatorConfigFile(), (requester, force, newVersion) => { });
+            // Something that drops each connection: the port probe succeeds, the session fails.
+            var dropping = new TcpListener(IPAddress.Loopback, 7215);
+            dropping.Start();
+            client.Startup();
+            dropping.AcceptTcpClient().Dispose();
+            dropping.AcceptTcpClient().Dispose();
+            dropping.Stop();
+
             using (var first = new ConnectionService())
             {
-                client.Startup();
                 Assert.NotNull(first.Next().SimulatorStarted);
             }
 

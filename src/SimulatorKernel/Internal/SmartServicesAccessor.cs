@@ -104,7 +104,8 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal
             foreach (ProcessInfo processInfo in this.processes.Reverse<ProcessInfo>())
             {
                 // Each process gets one second to stop, so Dispose can take about one second per
-                // service, e.g. eight services about eight seconds.
+                // service, e.g. eight services about eight seconds. A stop asked for here is no crash.
+                processInfo.Process.Exited -= this.OnExited;
                 processInfo.Process.Stop(TimeSpan.FromSeconds(1.0));
                 processInfo.Process.Dispose();
             }
@@ -188,7 +189,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal
         private ProcessInfo Create(string processName, string processNameToKill)
         {
             var process = SimulatorProcessFactory.Instance.CreateSmartServiceProcess(this.binDirectory, processName);
-            // Any exit, including a normal stop during Dispose, raises OnExited.
+            // Any exit before Dispose stops the process raises OnExited.
             process.Exited += this.OnExited;
 
             var info = new ProcessInfo()

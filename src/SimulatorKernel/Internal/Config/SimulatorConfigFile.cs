@@ -175,7 +175,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Config
 
 			try
 			{
-				using (var fileStream = File.Open(this.configFilePath, FileMode.Open))
+				using (var fileStream = File.Open(this.configFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				using (var xmlReader = XmlReader.Create(fileStream, ReaderSettings))
 				{
 					return (VeosKernelConfiguration)Serializer.Deserialize(xmlReader);

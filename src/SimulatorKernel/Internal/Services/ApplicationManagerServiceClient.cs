@@ -577,10 +577,14 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
             }
             catch (Exception e)
             {
-                LogFile.Default.Error($"Unexpected error in {ApplicationManagerThreadName}. The thread will be stopped. Reason: {e}");
-                new ErrorMessage(Resources.ApplicationManagerServiceClient_UnexpectedException).Submit();
+                // During Dispose the socket is closed or already gone, so a failing read is expected.
+                if (!stopReceiverThread)
+                {
+                    LogFile.Default.Error($"Unexpected error in {ApplicationManagerThreadName}. The thread will be stopped. Reason: {e}");
+                    new ErrorMessage(Resources.ApplicationManagerServiceClient_UnexpectedException).Submit();
 
-                KernelDataForwarder.Instance.RequestSimulatorShutdown();
+                    KernelDataForwarder.Instance.RequestSimulatorShutdown();
+                }
             }
         }
 

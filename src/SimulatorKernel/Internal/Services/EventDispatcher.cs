@@ -73,6 +73,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
     public void Dispose()
     {
+      DisconnectEvents();
       simulationTimeThread.Dispose();
     }
 
@@ -98,6 +99,30 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
       backplane.Configuration.SimulationSettingChanged += SimulationSettingChanged;
       VeosMessageForwarder.Default.MessageSubmitted += MessageTransmitted;
       KernelDataForwarder.Instance.LogFileCreated += OnLogFileCreated;
+    }
+
+    private void DisconnectEvents()
+    {
+      backplane.Initializing -= Initializing;
+      backplane.Initialized -= Initialized;
+      backplane.Loading -= Loading;
+      backplane.Loaded -= Loaded;
+      backplane.Unloading -= Unloading;
+      backplane.Unloaded -= Unloaded;
+      backplane.Starting -= Starting;
+      backplane.Started -= Started;
+      backplane.Continuing -= Continuing;
+      backplane.Continued -= Continued;
+      backplane.Pausing -= Pausing;
+      backplane.Paused -= Paused;
+      backplane.Stopping -= Stopping;
+      backplane.Stopped -= Stopped;
+      backplane.Terminating -= Terminating;
+      backplane.Terminated -= Terminated;
+      backplane.ApplicationProcessSettingChanged -= ApplicationProcessSettingChanged;
+      backplane.Configuration.SimulationSettingChanged -= SimulationSettingChanged;
+      VeosMessageForwarder.Default.MessageSubmitted -= MessageTransmitted;
+      KernelDataForwarder.Instance.LogFileCreated -= OnLogFileCreated;
     }
 
     private void Initializing(object sender, InitializingEventArgs e)

@@ -28,8 +28,10 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
     public void Dispose()
     {
       stopThread.Set();
-      thread.Join(TimeSpan.FromSeconds(1));
-      stopThread.Dispose();
+      if (thread.Join(TimeSpan.FromSeconds(1)))
+      {
+        stopThread.Dispose();
+      }
     }
 
     private void DoPing()

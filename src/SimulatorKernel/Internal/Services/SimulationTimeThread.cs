@@ -30,8 +30,6 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
     public void Start()
     {
-      stopThread.Reset();
-
       lock (lockObject)
       {
         if (thread != null)
@@ -39,6 +37,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
           return;
         }
 
+        stopThread.Reset();
         thread = new Thread(DoSending)
         {
           IsBackground = true,
@@ -50,10 +49,9 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
     public void Stop()
     {
-      stopThread.Set();
-
       lock (lockObject)
       {
+        stopThread.Set();
         thread?.Join();
         thread = null;
       }

@@ -196,6 +196,10 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
             }, "during connecting to VEOS simulator");
 
             var wait = fault.Type == FaultType.Ok ? clientData!.ConnectTask : Task.CompletedTask;
+            if (fault.Type != FaultType.Ok && clientData != null)
+            {
+                RemoveClient(clientData);
+            }
 
             lock (responseStream)
             {
@@ -355,7 +359,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
             }
 
             var osaFileName = Path.GetFileName(osaFilePath);
-            var filePath = Path.Combine(temporaryDirectoryAccess.FullPath, osaFileName);
+            var filePath = Path.Combine(temporaryDirectoryAccess.FullPath, Guid.NewGuid().ToString("N") + "_" + osaFileName);
 
             ExecutableApplication? executableApplication = null;
 
@@ -555,6 +559,11 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
         {
             lock (clients)
             {
+                if (clients.TryGetValue(clientData.Client, out var previous))
+                {
+                    previous.SetDisconnected();
+                }
+
                 clients[clientData.Client] = clientData;
             }
         }

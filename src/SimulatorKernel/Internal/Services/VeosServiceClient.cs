@@ -91,18 +91,18 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
 				LogFile.Default.Trace("VEOS Service connected.");
 
-				var streamingCall = serviceClient.SimulatorSession();
-				// The service is told about the simulator first, before any requests are read.
-				await streamingCall.RequestStream.WriteAsync(new SimulatorToService
-				{
-					SimulatorStarted = new SimulatorStarted
-					{
-						SimulatorInfo = simulatorInfo,
-					},
-				});
-
+				using var streamingCall = serviceClient.SimulatorSession();
 				try
 				{
+					// The service is told about the simulator first, before any requests are read.
+					await streamingCall.RequestStream.WriteAsync(new SimulatorToService
+					{
+						SimulatorStarted = new SimulatorStarted
+						{
+							SimulatorInfo = simulatorInfo,
+						},
+					});
+
 					while (await streamingCall.ResponseStream.MoveNext(source.Token))
 					{
 						var message = streamingCall.ResponseStream.Current;
