@@ -10,7 +10,6 @@ using torneTec.Veos.Libraries.VeosCore.MessageHandling;
 using torneTec.Veos.Libraries.VeosCore.Logging;
 using torneTec.Veos.Libraries.SimulationCore.Processes;
 using torneTec.Veos.Contracts.VeosKernel;
-using grpc = global::Grpc.Core;
 using torneTec.Veos.Components.SimulatorKernel.Internal.Services;
 using System.Net.Sockets;
 using torneTec.Veos.Components.SimulatorKernel.Properties;
@@ -194,7 +193,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal
                 ProcessId = ProcessUtilities.CurrentProcessId,
                 ProcessName = ProcessUtilities.CurrentProcessName,
                 UserName = Environment.UserName,
-                ClientId = System.Guid.NewGuid().ToString(),
+                ClientId = Guid.NewGuid().ToString(),
                 IpAddress = IPAddress.Loopback.ToString()
             };
 

@@ -192,13 +192,11 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal
             // Any exit before Dispose stops the process raises OnExited.
             process.Exited += this.OnExited;
 
-            var info = new ProcessInfo()
+            return new ProcessInfo()
             {
                 Process = process,
                 ProcessNameToKill = processNameToKill
             };
-
-            return info;
         }
 
         private void OnExited(object sender, ProcessExitedEventArgs e)

@@ -50,7 +50,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Config
 
 		public SimulatorConfigFile()
 		{
-			var applicationCoreServices = torneTec.Veos.Components.SimulatorKernelComponent.ApplicationCoreServices;
+			var applicationCoreServices = SimulatorKernelComponent.ApplicationCoreServices;
 			var version = applicationCoreServices.ApplicationInformation.ApplicationVersion;
 			configDirectoryPath = GetConfigDirectoryPath();
 			var configFileName = version.ToString(2) + ".config";

@@ -182,7 +182,6 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
             LogCommand(client, address);
 
             ISettingsSnapshot? settingsSnapshot = null;
-            var veosKernelInfo = this.veosKernelInfo;
 
             ClientData? clientData = null;
             var fault = Try(() =>

@@ -64,12 +64,12 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 			// Null before Startup; each wait is capped at one second so Dispose cannot hang.
 			if (task?.Wait(1000) == false)
 			{
-				LogFile.Default.Error($"Could not shutdown connection to VEOS simulation service within 1 second.");
+				LogFile.Default.Error("Could not shutdown connection to VEOS simulation service within 1 second.");
 			}
 
 			if (channel.ShutdownAsync().Wait(1000) == false)
 			{
-				LogFile.Default.Error($"Could not shutdown connection to VEOS simulation service within 1 second.");
+				LogFile.Default.Error("Could not shutdown connection to VEOS simulation service within 1 second.");
 			}
 		}
 
