@@ -138,11 +138,11 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Config
 		{
 			// On Windows the directory is created on write; the Linux path must already exist or
 			// writes are skipped.
-			var program_data = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+			var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
 			if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
 			{
-				return Path.Combine(program_data, "tornetec", "veos", "config");
+				return Path.Combine(programData, "tornetec", "veos", "config");
 			}
 			else
 			{

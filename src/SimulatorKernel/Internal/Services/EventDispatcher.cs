@@ -405,7 +405,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
     private void OnLogFileCreated(object sender, LogFileEventArgs e)
     {
       var relativeServerFilePath = GetRelativeNetworkPath(ftpServerAccess.FtpDirectoryPath, e.LogFilePath);
-      var response = new File
+      var file = new File
       {
         FileType = FileType.Kernel,
         Port = ftpServerAccess.FtpPort,
@@ -414,11 +414,11 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
         RelativeServerFilePath = relativeServerFilePath
       };
 
-      backplane.RegisterLogFile(response);
+      backplane.RegisterLogFile(file);
 
       sendCallbacks(new ConnectStreamResponse
       {
-        File = response
+        File = file
       });
     }
   }

@@ -129,11 +129,11 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
                 HostName = hostName
             };
 
-            var serverBindAdress = configFile.RemoteAccessEnabled ? IPAddress.Any : IPAddress.Loopback;
+            var serverBindAddress = configFile.RemoteAccessEnabled ? IPAddress.Any : IPAddress.Loopback;
             server = new Server()
             {
                 Services = { VeosKernelService.BindService(this) },
-                Ports = { new ServerPort(serverBindAdress.ToString(), configFile.VeosKernelServicePort, ServerCredentials.Insecure) }
+                Ports = { new ServerPort(serverBindAddress.ToString(), configFile.VeosKernelServicePort, ServerCredentials.Insecure) }
             };
 
             pingThread = new PingThread(SendCallbacks);
@@ -255,7 +255,7 @@ namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 
         public override async Task<PingResponse> Ping(IAsyncStreamReader<PingRequest> requestStream, ServerCallContext context)
         {
-            while (await requestStream.MoveNext()) { /* nothing to do here, since this method is only used for receiving and ackknowledging an empty ping messages sent by client*/ }
+            while (await requestStream.MoveNext()) { /* nothing to do here, since this method is only used for receiving and acknowledging the empty ping messages sent by client*/ }
 
             return new PingResponse();
         }
