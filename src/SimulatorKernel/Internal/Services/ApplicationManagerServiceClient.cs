@@ -13,7 +13,6 @@ using torneTec.Veos.Libraries.SimulationCore.Interprocess;
 using torneTec.Veos.Libraries.SimulationCore.Messages;
 using torneTec.Veos.Libraries.SimulationCore.Timers;
 using torneTec.Veos.Libraries.VeosCore.Logging;
-using Exception = System.Exception;
 
 namespace torneTec.Veos.Components.SimulatorKernel.Internal.Services
 {
